@@ -1,0 +1,235 @@
+using System;
+using System.Collections.Specialized;
+using System.Net;
+using System.Web;
+using System.IO;
+using System.Security.Principal;
+using System.Text;
+namespace Library
+{
+    public class satinPost
+    {
+    	public static String URL = "http://ticket.example/portal/service.php";
+        public static String file_URL = "http://ticket.example/portal/file_upload.php";
+        private NameValueCollection nvc;
+        public delegate void WriteLogDelegate(String Message);
+
+        public satinPost()
+        {
+            nvc = HttpUtility.ParseQueryString("");
+
+        }
+        public void add(String name, String value)
+        {
+            nvc.Add(name, value);
+        }
+        public int postfile(String Filename,String folder,bool debug=false)
+        {
+ 			WebClient client = new WebClient();
+            try {
+       			  byte[] response =
+                client.UploadFile(file_URL+"?site="+Uri.EscapeDataString(folder), Filename);
+        		string responseHeader = Encoding.Default.GetString(response);
+                 return 0;
+              }
+            
+            catch(System.Net.WebException e) {
+                HttpWebResponse response = null;
+                response = (HttpWebResponse)e.Response;
+                if (response == null) return (-1);
+                Stream objStream;
+
+                objStream = response.GetResponseStream();
+                StreamReader objReader = new StreamReader(objStream, System.Text.Encoding.GetEncoding("utf-8"));
+                string sLine = "";
+                sLine = objReader.ReadToEnd();
+                return(-1);
+            }
+
+        }
+        public int print()
+        {
+            StreamWriter wr;
+            wr = new StreamWriter(System.IO.File.Open(@"c:\satin\sql\" + nvc["record_type"] + ".sql", System.IO.FileMode.Create));
+            wr.WriteLine("DROP TABLE IF EXISTS `" + nvc["record_type"] + "`;");
+            wr.WriteLine("CREATE TABLE IF NOT EXISTS  `" + nvc["record_type"] + "`(");
+            wr.WriteLine("`id` int(11) NOT NULL AUTO_INCREMENT,");
+            foreach (String key in nvc.AllKeys)
+            {
+                if (key != "record_type" && key != "action") wr.WriteLine("`" + key + "` varchar(32) NOT NULL,");
+            }
+            wr.WriteLine("`changed` timestamp NOT NULL DEFAULT CURRENT_TIMESTAMP ON UPDATE CURRENT_TIMESTAMP,");
+            wr.WriteLine("PRIMARY KEY (`id`)");
+            wr.WriteLine(") ENGINE=InnoDB  DEFAULT CHARSET=latin1 AUTO_INCREMENT=219 ;");
+            wr.WriteLine("/*****/");
+            wr.Write("INSERT INTO  `" + nvc["record_type"] + "`(");
+            foreach (String key2 in nvc.AllKeys)
+            {
+                if (key2 != "record_type" && key2 != "action") wr.Write("`" + key2 + "`,");
+            }
+            wr.WriteLine(") ");
+            wr.Write("VALUES (\"");
+            foreach (String key3 in nvc.AllKeys)
+            {
+                if (key3 != "record_type" && key3 != "action") wr.Write("'\".$_POST[\" " + key3 + "\"].\"',");
+            }
+            wr.WriteLine("\");");
+
+            wr.WriteLine("/*****/");
+
+            wr.WriteLine("\"CREATE TABLE IF NOT EXISTS " + nvc["record_type"] + "(_id integer primary key autoincrement,\"");
+            wr.WriteLine("+ \"id integer NULL, \"");
+            foreach (String key4 in nvc.AllKeys)
+            {
+                if (key4 != "record_type" && key4 != "action") wr.WriteLine("   + \"" + key4 + " text NULL, \"");
+            }
+            wr.WriteLine("+ \"changed text NULL) \";");
+
+            wr.WriteLine("/*****/");
+
+            foreach (String key5 in nvc.AllKeys)
+            {
+                if (key5 != "record_type" && key5 != "action") wr.WriteLine("   public String " + key5 + ";");
+            }
+            wr.WriteLine("/*****/");
+            foreach (String key6 in nvc.AllKeys)
+            {
+                if (key6 != "record_type" && key6 != "action") wr.WriteLine("   String " + key6 + ",");
+            }
+
+            wr.WriteLine("/*****/");
+            foreach (String key7 in nvc.AllKeys)
+            {
+                if (key7 != "record_type" && key7 != "action") wr.WriteLine("   this." + key7 + " = " + key7 + ";");
+
+            }
+
+            wr.WriteLine("/*****/");
+            foreach (String key8 in nvc.AllKeys)
+            {
+                if (key8 != "record_type" && key8 != "action") wr.WriteLine("   this." + key8 + " = " + key8 + ";");
+
+            }
+
+            wr.WriteLine("/*****/");
+            foreach (String key9 in nvc.AllKeys)
+            {
+                if (key9 != "record_type" && key9 != "action") wr.WriteLine("c.getString(c.getColumnIndex(\"" + key9 + "\")),");
+
+            }
+            wr.WriteLine("/*****/");
+            foreach (String key10 in nvc.AllKeys)
+            {
+                wr.WriteLine("<TableRow>");
+                wr.WriteLine("<TextView");
+                wr.WriteLine("    android:padding=\"3dip\"");
+                wr.WriteLine("   android:text=\"" + key10.Replace("_", " ") + "\"");
+                wr.WriteLine("    android:textColor=\"@drawable/green\"");
+                wr.WriteLine("    android:textStyle=\"bold\" />");
+                wr.WriteLine("<TextView");
+                wr.WriteLine("    android:id=\"@+id/" + nvc["record_type"] + "_" + key10 + "\"");
+                wr.WriteLine("    android:gravity=\"right\"");
+                wr.WriteLine("    android:padding=\"3dip\"");
+                wr.WriteLine("    android:text=\" \"");
+                wr.WriteLine("    android:textColor=\"@drawable/black\" />");
+                wr.WriteLine("</TableRow>");
+            }
+            wr.WriteLine("/*****/");
+            foreach (String key11 in nvc.AllKeys)
+            {
+                wr.WriteLine("((TextView)rootView.findViewById(R.id." + nvc["record_type"] + "_" + key11 + ")).setText(mItem." + key11 + ");");
+            }
+            wr.Close();
+            return (0);
+        }
+        public int post(WriteLogDelegate wl, bool debug = false)
+        {
+
+            HttpWebRequest objRequest = (HttpWebRequest)System.Net.WebRequest.Create(URL);
+            IWebProxy p = objRequest.Proxy;
+
+            if (p != null)
+            {
+                string strProxy = p.GetProxy(objRequest.RequestUri).ToString();
+                objRequest.UseDefaultCredentials = true;
+                try
+                {
+                    objRequest.Proxy = new WebProxy(strProxy, false);
+                    objRequest.Proxy.Credentials = System.Net.CredentialCache.DefaultCredentials;
+                }
+                catch
+                {
+                    objRequest = (HttpWebRequest)System.Net.WebRequest.Create(URL);	//no proxy available so use the original 
+                }
+            }
+			String username="YOUR_USERNAME";
+			String password="YOUR_PASSWORD";
+			objRequest.Credentials = new NetworkCredential(username, password);
+			objRequest.PreAuthenticate = true;
+			// Create authorization header
+			byte[] credentialsBytes = new System.Text.UTF8Encoding().GetBytes(username + ':' + password);
+			objRequest.Headers.Add(HttpRequestHeader.Authorization, "Basic " + System.Convert.ToBase64String(credentialsBytes));
+            objRequest.Method = "POST";
+
+
+            objRequest.ContentType = "application/x-www-form-urlencoded";
+            Stream stIn = null;
+            try
+            {
+                stIn = objRequest.GetRequestStream();
+            }
+            catch (Exception e)
+            {
+
+                wl("Problem accessing website "+e.Message);
+                return (404);
+            }
+            byte[] postBytes = System.Text.Encoding.UTF8.GetBytes(nvc.ToString());
+            stIn.Write(postBytes, 0, postBytes.Length);
+            stIn.Close();
+            HttpWebResponse objResponse = null;
+            try
+            {
+
+                objResponse = (HttpWebResponse)objRequest.GetResponse();
+
+            }
+            catch (System.Net.WebException e)
+            {
+                objResponse = (HttpWebResponse)e.Response;
+                if (objResponse == null)
+                {
+                    return (500);
+                }
+                Stream objStream;
+
+                objStream = objResponse.GetResponseStream();
+                StreamReader objReader = new StreamReader(objStream, System.Text.Encoding.GetEncoding("utf-8"));
+                string sLine = "";
+                sLine = objReader.ReadToEnd();
+                return ((int)objResponse.StatusCode);
+            }
+            catch (Exception e)
+            {
+                return (500);
+            }
+
+
+            Stream stOut = objResponse.GetResponseStream();
+            StreamReader objReader2 = new StreamReader(stOut, System.Text.Encoding.GetEncoding("utf-8"));
+
+            String sLine2 = "";
+            sLine2 = objReader2.ReadToEnd();
+            string[] ParseIn = sLine2.Split('|');
+            int r_errorFn;
+
+            if (!int.TryParse(ParseIn[0], out r_errorFn))
+            {
+                wl("Failed:" + sLine2);
+                return (500);
+            }
+            if (r_errorFn != 0) wl("Failed:" + (ParseIn.Length > 1 ? ParseIn[1] : sLine2));
+            return (r_errorFn);
+        }
+    }
+}
