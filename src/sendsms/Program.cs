@@ -147,6 +147,7 @@ namespace sendsms
 				reader.Close();
 
 				WriteIni(1,left);
+				return;
 			} else if (type == "exetel") {
 				/* get */
 				string url = "https://smsgw.exetel.com.au/sendsms/api_sms.php?username=" + username + "&password=" + password + "&mobilenumber=" + mobile + "&message=\"" + System.Web.HttpUtility.UrlEncode(message) + "\"&sender=" + from + "&messagetype=Text&referencenumber=XR0001";
