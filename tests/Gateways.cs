@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
@@ -9,11 +8,11 @@ using System.Text.Json;
 
 namespace Tests
 {
-    // Starts stubs/gateways.py once and runs the built sendsms as its users do, through it.
+    // Starts stubs/gateways.py once and sets its variables in this process, so that satinPost here and
+    // the built sendsms, run as its users do, reach it.
     public class Gateways : IDisposable
     {
         public readonly string Folder = Directory.CreateTempSubdirectory("gateways").FullName;
-        readonly Dictionary<string, string> variables = new Dictionary<string, string>();
         readonly Process stub;
 
         public Gateways()
@@ -33,7 +32,6 @@ namespace Tests
             for (int i = 0; i < 3; i++)
             {
                 string[] export = stub.StandardOutput.ReadLine().Substring("export ".Length).Split('=', 2);
-                variables[export[0]] = export[1];
                 Environment.SetEnvironmentVariable(export[0], export[1]);
             }
         }
@@ -44,8 +42,6 @@ namespace Tests
             start.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "sendsms.dll"));
             foreach (string arg in args.Append("path=" + folder))
                 start.ArgumentList.Add(arg);
-            foreach (KeyValuePair<string, string> variable in variables)
-                start.Environment[variable.Key] = variable.Value;
             Process run = Process.Start(start);
             string output = run.StandardOutput.ReadToEnd();
             run.WaitForExit();
