@@ -86,7 +86,7 @@ namespace sendsms
 
 						string[] parts = line.Substring(1).Split('|');
 						for (int i = 0; i < parts.Length; i++) {
-							string[] y = parts[i].Split('=');
+							string[] y = parts[i].Split('=', 2);
 							if (y.Length > 1)
 								p[y[0]] = y[1];
 						}
@@ -129,11 +129,11 @@ namespace sendsms
 				/* performs GET */
 				WebClient smsbroadcast = new WebClient();
 				smsbroadcast.Headers.Add("user-agent", "Mozilla/4.0 (compatible; MSIE 6.0; Windows NT 5.2; .NET CLR 1.0.3705;)");
-				smsbroadcast.QueryString.Add("username",username);
-				smsbroadcast.QueryString.Add("password",password);
-				smsbroadcast.QueryString.Add("to",mobile);
-				smsbroadcast.QueryString.Add("from",from);
-				smsbroadcast.QueryString.Add("message",message);
+				smsbroadcast.QueryString.Add("username",System.Web.HttpUtility.UrlEncode(username));
+				smsbroadcast.QueryString.Add("password",System.Web.HttpUtility.UrlEncode(password));
+				smsbroadcast.QueryString.Add("to",System.Web.HttpUtility.UrlEncode(mobile));
+				smsbroadcast.QueryString.Add("from",System.Web.HttpUtility.UrlEncode(from));
+				smsbroadcast.QueryString.Add("message",System.Web.HttpUtility.UrlEncode(message));
 				smsbroadcast.QueryString.Add("ref","Velora");
 				smsbroadcast.QueryString.Add("maxsplit","5");
 
@@ -150,9 +150,9 @@ namespace sendsms
 				return;
 			} else if (type == "exetel") {
 				/* get */
-				string url = "https://smsgw.exetel.com.au/sendsms/api_sms.php?username=" + username + "&password=" + password + "&mobilenumber=" + mobile + "&message=\"" + System.Web.HttpUtility.UrlEncode(message) + "\"&sender=" + from + "&messagetype=Text&referencenumber=XR0001";
+				string url = "https://smsgw.exetel.com.au/sendsms/api_sms.php?username=" + System.Web.HttpUtility.UrlEncode(username) + "&password=" + System.Web.HttpUtility.UrlEncode(password) + "&mobilenumber=" + System.Web.HttpUtility.UrlEncode(mobile) + "&message=\"" + System.Web.HttpUtility.UrlEncode(message) + "\"&sender=" + System.Web.HttpUtility.UrlEncode(from) + "&messagetype=Text&referencenumber=XR0001";
 				System.Uri uri = new System.Uri(url);
-				g.WriteLog(url.Replace("&password=" + password + "&", "&password=***&"));
+				g.WriteLog(url.Replace("&password=" + System.Web.HttpUtility.UrlEncode(password) + "&", "&password=***&"));
 				System.Net.HttpWebRequest req = (HttpWebRequest)HttpWebRequest.Create(uri);
 				System.Net.HttpWebResponse res = (HttpWebResponse)req.GetResponse();
 				Stream strm = res.GetResponseStream();
@@ -175,7 +175,7 @@ namespace sendsms
 
 				Guid id2 = Guid.NewGuid();
 
-				string url = "http://velora.example/admin/notification.php?user=" + username + "&context=sms&message=sms:" + mobile + "&text=" + System.Web.HttpUtility.UrlEncode(message) + "&id=" + System.Web.HttpUtility.UrlEncode(id2.ToString()) + "&date=" + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss");
+				string url = "http://velora.example/admin/notification.php?user=" + username + "&context=sms&message=sms:" + System.Web.HttpUtility.UrlEncode(mobile) + "&text=" + System.Web.HttpUtility.UrlEncode(message) + "&id=" + System.Web.HttpUtility.UrlEncode(id2.ToString()) + "&date=" + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss");
 				System.Uri uri = new System.Uri(url);
 				g.WriteLog(url);
 				System.Net.HttpWebRequest req = (HttpWebRequest)HttpWebRequest.Create(uri);
@@ -204,13 +204,14 @@ namespace sendsms
 					return;
 				}
 				id = (string) server2["id"];
+				res.Close();
 			} else if (type == "smsserver-old") {
 				if (password=="***")
 					password="YOUR_PASSWORD";
 
 				Guid id2 = Guid.NewGuid();
 
-				string url = "https://portal.velora.example/admin/notification.php?context=smsserver&message=sms:" + mobile + "&text=" + System.Web.HttpUtility.UrlEncode(message) + "&id=0&date=" + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + "&email=" + System.Web.HttpUtility.UrlEncode(p["returnemail"]) + "&phone=" + System.Web.HttpUtility.UrlEncode(p["returnphone"]);
+				string url = "https://portal.velora.example/admin/notification.php?context=smsserver&message=sms:" + System.Web.HttpUtility.UrlEncode(mobile) + "&text=" + System.Web.HttpUtility.UrlEncode(message) + "&id=0&date=" + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + "&email=" + System.Web.HttpUtility.UrlEncode(p["returnemail"]) + "&phone=" + System.Web.HttpUtility.UrlEncode(p["returnphone"]);
 				System.Uri uri = new System.Uri(url);
 				g.WriteLog(url);
 				System.Net.HttpWebRequest req = (HttpWebRequest)HttpWebRequest.Create(uri);
@@ -238,13 +239,14 @@ namespace sendsms
 					return;
 				}
 				id = server2["id"].ToString();
+				res.Close();
 			} else if (type == "smsserver") {
 				if (password=="***")
 					password="YOUR_PASSWORD";
 
 				Guid id2 = Guid.NewGuid();
 
-				string url = "http://sms.velora.example/admin/notification.php?context=smsserver&message=sms:" + mobile + "&text=" + System.Web.HttpUtility.UrlEncode(message) + "&id=0&date=" + DateTime.Now.ToString("yyyy-MM-dd") + "&email=" + System.Web.HttpUtility.UrlEncode(p["returnemail"]) + "&phone=" + System.Web.HttpUtility.UrlEncode(p["returnphone"]) + "&name=" + name + "&ref=" + reference + "&site=" + site;
+				string url = "http://sms.velora.example/admin/notification.php?context=smsserver&message=sms:" + System.Web.HttpUtility.UrlEncode(mobile) + "&text=" + System.Web.HttpUtility.UrlEncode(message) + "&id=0&date=" + DateTime.Now.ToString("yyyy-MM-dd") + "&email=" + System.Web.HttpUtility.UrlEncode(p["returnemail"]) + "&phone=" + System.Web.HttpUtility.UrlEncode(p["returnphone"]) + "&name=" + System.Web.HttpUtility.UrlEncode(name) + "&ref=" + System.Web.HttpUtility.UrlEncode(reference) + "&site=" + System.Web.HttpUtility.UrlEncode(site);
 				System.Uri uri = new System.Uri(url);
 				g.WriteLog(url);
 				System.Net.HttpWebRequest req = (HttpWebRequest)HttpWebRequest.Create(uri);
@@ -272,6 +274,7 @@ namespace sendsms
 					return;
 				}
 				id = server2["id"].ToString();
+				res.Close();
 			}
 
 			WriteIni(1,"Success {"+id+"}");
