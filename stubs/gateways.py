@@ -5,7 +5,7 @@ sms.velora.example, portal.velora.example) and the ticket portal (ticket.example
 It is not any of them: it is reached as an HTTP proxy (http_proxy, https_proxy), answers CONNECT
 for the https hosts with a self-signed certificate made at its start (trusted through
 SSL_CERT_FILE), does each server's work from the request, and appends each message, record and
-file that it accepts as one JSON line to FOLDER/outbox.jsonl.
+file that it accepts as one JSON line to FOLDER/outbox.jsonl, with the scheme and host it came to.
 
 Usage: python3 stubs/gateways.py PORT FOLDER [COMMAND...]
 With a command it runs it with the three variables set, then stops; without, it serves.
@@ -14,7 +14,7 @@ import email.parser, email.policy, json, os, ssl, subprocess, sys, threading
 from http.server import BaseHTTPRequestHandler, ThreadingHTTPServer
 from urllib.parse import parse_qs, urlsplit
 
-TLS_HOSTS = ["smsgw.exetel.com.au", "portal.velora.example"]
+TLS_HOSTS = ["smsgw.exetel.com.au", "portal.velora.example", "ticket.example"]
 lock = threading.Lock()
 
 
@@ -32,7 +32,7 @@ def smsbroadcast(host, q, headers):
     to = q.get("to", "")
     if not q.get("username") or not q.get("password"):
         return "ERROR: Username or password is incorrect"
-    if not to.isdigit():
+    if not to.lstrip("+").isdigit():
         return "BAD:%s:Invalid Number" % to
     return "OK: %s: %d" % (to, record(host, q))
 
@@ -42,7 +42,7 @@ def exetel(host, q, headers):
     for field in ("username", "password", "mobilenumber", "message"):
         if not q.get(field, "").strip('"'):
             return "0|%s||%s|%s" % (to, ref, field)
-    if not to.isdigit():
+    if not to.lstrip("+").isdigit():
         return "2|%s||%s|Invalid number" % (to, ref)
     return "1|%s|%d|%s|Message sent" % (to, record(host, q), ref)
 
@@ -50,7 +50,7 @@ def exetel(host, q, headers):
 def notification(host, q, headers):
     message = q.get("message", "")
     number = message[4:] if message.startswith("sms:") else ""
-    problem = ("invalid number " + number if not number.isdigit() else
+    problem = ("invalid number " + number if not number.lstrip("+").isdigit() else
                "empty text" if not q.get("text") else None)
     if q.get("context") == "sms":
         if problem:
@@ -113,7 +113,7 @@ class Handler(BaseHTTPRequestHandler):
 
     def answer(self, body):
         url = urlsplit(self.path)
-        host = self.headers.get("Host", "").split(":")[0]
+        host = (url.scheme or "https") + "://" + self.headers.get("Host", "").split(":")[0]
         q = {k: v[0] for k, v in parse_qs(url.query, keep_blank_values=True).items()}
         status = 200
         if url.path == "/portal/file_upload.php":

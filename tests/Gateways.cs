@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Security.Cryptography.X509Certificates;
 using System.Text.Json;
 
 namespace Tests
@@ -34,6 +35,9 @@ namespace Tests
                 string[] export = stub.StandardOutput.ReadLine().Substring("export ".Length).Split('=', 2);
                 Environment.SetEnvironmentVariable(export[0], export[1]);
             }
+            // OpenSSL in this process never sees SSL_CERT_FILE set here, so satinPost's https posts trust the stand-in's certificate by hand.
+            string certificate = X509CertificateLoader.LoadCertificateFromFile(Environment.GetEnvironmentVariable("SSL_CERT_FILE")).GetCertHashString();
+            ServicePointManager.ServerCertificateValidationCallback = (sender, presented, chain, errors) => presented.GetCertHashString() == certificate;
         }
 
         public (int code, string output) Run(string folder, params string[] args)

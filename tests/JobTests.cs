@@ -2,6 +2,7 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.IO;
+using System.Net;
 using System.Text;
 using System.Text.Json;
 using Library;
@@ -9,6 +10,14 @@ using Xunit;
 
 namespace Tests
 {
+    // What the framework gives where no proxy is set: GetProxy answers null.
+    class NoProxy : IWebProxy
+    {
+        public ICredentials Credentials { get; set; }
+        public Uri GetProxy(Uri destination) => null;
+        public bool IsBypassed(Uri host) => true;
+    }
+
     public class JobTests : IClassFixture<Gateways>
     {
         readonly Gateways gateways;
@@ -93,11 +102,20 @@ namespace Tests
             satinPost record = new satinPost();
             record.add("record_type", "job");
             record.add("note", marker);
+            Environment.SetEnvironmentVariable("SATIN_USERNAME", "demo");
+            Environment.SetEnvironmentVariable("SATIN_PASSWORD", "secret");
             Assert.Equal(0, record.post(logged.Add));
             JsonElement sent = gateways.Outbox(marker);
             Assert.Equal("job", sent.GetProperty("fields").GetProperty("record_type").GetString());
-            Assert.Equal("Basic " + Convert.ToBase64String(Encoding.UTF8.GetBytes("YOUR_USERNAME:YOUR_PASSWORD")), sent.GetProperty("authorization").GetString());
+            Assert.Equal("https://ticket.example", sent.GetProperty("server").GetString());
+            Assert.Equal("Basic " + Convert.ToBase64String(Encoding.UTF8.GetBytes("demo:secret")), sent.GetProperty("authorization").GetString());
             Assert.Empty(logged);
+
+            // A machine with no proxy: the request goes straight to the portal, which can't be reached here.
+            IWebProxy proxy = WebRequest.DefaultWebProxy;
+            WebRequest.DefaultWebProxy = new NoProxy();
+            try { Assert.Equal(500, record.post(logged.Add)); }
+            finally { WebRequest.DefaultWebProxy = proxy; }
 
             satinPost untyped = new satinPost();
             untyped.add("note", marker);
@@ -123,7 +141,7 @@ namespace Tests
             Assert.Equal(0, record.print());
             string sql = File.ReadAllText(@"c:\satin\sql\print_test.sql").Replace("\r\n", "\n");
             Assert.Contains("`id` int(11) NOT NULL AUTO_INCREMENT,\n`name` varchar(32) NOT NULL,\n`phone` varchar(32) NOT NULL,\n`changed`", sql);
-            Assert.Contains("INSERT INTO  `print_test`(`name`,`phone`,) ", sql);
+            Assert.Contains("INSERT INTO  `print_test`(`name`,`phone`) ", sql);
             Assert.Equal(5, sql.Split("<TableRow>").Length);
         }
     }

@@ -9,7 +9,7 @@ namespace Library
 {
     public class satinPost
     {
-    	public static String URL = "http://ticket.example/portal/service.php";
+    	public static String URL = "https://ticket.example/portal/service.php";
         public static String file_URL = "http://ticket.example/portal/file_upload.php";
         private NameValueCollection nvc;
         public delegate void WriteLogDelegate(String Message);
@@ -25,7 +25,7 @@ namespace Library
         }
         public int postfile(String Filename,String folder,bool debug=false)
         {
- 			WebClient client = new WebClient();
+ 			using WebClient client = new WebClient();
             try {
        			  byte[] response =
                 client.UploadFile(file_URL+"?site="+Uri.EscapeDataString(folder), Filename);
@@ -43,6 +43,7 @@ namespace Library
                 StreamReader objReader = new StreamReader(objStream, System.Text.Encoding.GetEncoding("utf-8"));
                 string sLine = "";
                 sLine = objReader.ReadToEnd();
+                response.Close();
                 return(-1);
             }
 
@@ -63,15 +64,17 @@ namespace Library
             wr.WriteLine(") ENGINE=InnoDB  DEFAULT CHARSET=latin1 AUTO_INCREMENT=219 ;");
             wr.WriteLine("/*****/");
             wr.Write("INSERT INTO  `" + nvc["record_type"] + "`(");
+            String comma = "";
             foreach (String key2 in nvc.AllKeys)
             {
-                if (key2 != "record_type" && key2 != "action") wr.Write("`" + key2 + "`,");
+                if (key2 != "record_type" && key2 != "action") { wr.Write(comma + "`" + key2 + "`"); comma = ","; }
             }
             wr.WriteLine(") ");
             wr.Write("VALUES (\"");
+            comma = "";
             foreach (String key3 in nvc.AllKeys)
             {
-                if (key3 != "record_type" && key3 != "action") wr.Write("'\".$_POST[\" " + key3 + "\"].\"',");
+                if (key3 != "record_type" && key3 != "action") { wr.Write(comma + "'\".$_POST[\"" + key3 + "\"].\"'"); comma = ","; }
             }
             wr.WriteLine("\");");
 
@@ -150,7 +153,7 @@ namespace Library
 
             if (p != null)
             {
-                string strProxy = p.GetProxy(objRequest.RequestUri).ToString();
+                string strProxy = p.GetProxy(objRequest.RequestUri)?.ToString();
                 objRequest.UseDefaultCredentials = true;
                 try
                 {
@@ -162,8 +165,8 @@ namespace Library
                     objRequest = (HttpWebRequest)System.Net.WebRequest.Create(URL);	//no proxy available so use the original 
                 }
             }
-			String username="YOUR_USERNAME";
-			String password="YOUR_PASSWORD";
+			String username=Environment.GetEnvironmentVariable("SATIN_USERNAME") ?? "YOUR_USERNAME";
+			String password=Environment.GetEnvironmentVariable("SATIN_PASSWORD") ?? "YOUR_PASSWORD";
 			objRequest.Credentials = new NetworkCredential(username, password);
 			objRequest.PreAuthenticate = true;
 			// Create authorization header
@@ -207,6 +210,7 @@ namespace Library
                 StreamReader objReader = new StreamReader(objStream, System.Text.Encoding.GetEncoding("utf-8"));
                 string sLine = "";
                 sLine = objReader.ReadToEnd();
+                objReader.Close();
                 return ((int)objResponse.StatusCode);
             }
             catch (Exception e)
@@ -220,6 +224,7 @@ namespace Library
 
             String sLine2 = "";
             sLine2 = objReader2.ReadToEnd();
+            objResponse.Close();
             string[] ParseIn = sLine2.Split('|');
             int r_errorFn;
 
