@@ -39,7 +39,7 @@ namespace Tests
 
         [Theory]
         [InlineData("smsbroadcast", "to", "0400000000", 1, "OK: 0400000000: {0}")]
-        [InlineData("exetel", "mobilenumber", "0400000000", 0, "Success")]
+        [InlineData("exetel", "mobilenumber", "0400000000", 1, "Success")]
         [InlineData("phone", "message", "sms:0400000000", 1, "Success {{{0}}}")]
         [InlineData("smsserver", "message", "sms:0400000000", 1, "Success {{{0}}}")]
         [InlineData("smsserver-old", "message", "sms:0400000000", 1, "Success {{{0}}}")]
@@ -59,11 +59,11 @@ namespace Tests
             string marker = Guid.NewGuid().ToString();
             File.WriteAllText(Path.Combine(folder, "commands.txt"),
                 "|ref=21|to=0411 111 111|message=First " + marker + "\nsecond line|\n|ref=22|to=0422222222|message=Second " + marker + "|\n");
-            var run = gateways.Run(folder, "id=demo", "type=smsserver", "command=commands.txt");
+            var run = gateways.Run(folder, "id=demo", "password=secret", "command=commands.txt");
             Assert.Equal(1, run.code);
-            Assert.Equal("First " + marker + "\nsecond line", gateways.Outbox("First " + marker).GetProperty("fields").GetProperty("text").GetString());
-            Assert.Equal("sms:0422222222", gateways.Outbox("Second " + marker).GetProperty("fields").GetProperty("message").GetString());
-            Assert.Contains("|result=1|meaning=Success {", Gateways.Line(folder, 21));
+            Assert.Equal("\"First " + marker + "\nsecond line\"", gateways.Outbox("First " + marker).GetProperty("fields").GetProperty("message").GetString());
+            Assert.Equal("0422222222", gateways.Outbox("Second " + marker).GetProperty("fields").GetProperty("mobilenumber").GetString());
+            Assert.Contains("|result=1|meaning=Success|", Gateways.Line(folder, 21));
             Assert.Contains("|to=0422222222|message=Second " + marker + "|", Gateways.Line(folder, 22));
         }
 

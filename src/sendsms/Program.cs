@@ -162,13 +162,14 @@ namespace sendsms
 				strData = reader.ReadToEnd();
 				string[] pieces = strData.Split('|');
 				if (pieces[0]=="1")
-					WriteIni(0,"Success");
+					WriteIni(1,"Success");
 				else if (pieces[0]=="0")
 					WriteIni(1000,"Request Rejected");
 				else if (pieces[0]=="2")
 					WriteIni(1001,"SMS Send Failed");
 				g.WriteLog(strData);
 				res.Close();
+				return;
 			} else if (type == "phone") {
 				if (password=="***")
 					password="YOUR_PASSWORD";
