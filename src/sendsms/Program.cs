@@ -31,7 +31,7 @@ namespace sendsms
 
 		static int Main(string[] args)
 		{
-			string username2 = "";
+			string mobile = "";
 			string message = "";
 			string username = "";
 			string password = "";
@@ -65,7 +65,7 @@ namespace sendsms
 			reference = p["ref"];
 			string name = p["name"];
 			string site = p["site"];
-			username2 = p["to"].Trim();
+			mobile = p["to"].Trim();
 			command = p["command"];
 
 			if (command != "***") {
@@ -80,15 +80,15 @@ namespace sendsms
 
 					if (line.StartsWith("|ref")) { // new message
 						if (command != "") {
-							doSend(type,username,password,username2,from,message,name,site,reference);
+							doSend(type,username,password,mobile,from,message,name,site,reference);
 							command = "";
 						}
 
 						string[] parts = line.Substring(1).Split('|');
 						for (int i = 0; i < parts.Length; i++) {
-							string[] y = parts[i].Split('=', 2);
-							if (y.Length > 1)
-								p[y[0]] = y[1];
+							string[] pair = parts[i].Split('=', 2);
+							if (pair.Length > 1)
+								p[pair[0]] = pair[1];
 						}
 
 						path = p["path"];
@@ -99,17 +99,17 @@ namespace sendsms
 						from = p["from"];
 						reference = p["ref"];
 						site = p["site"];
-						username2 = p["to"].Trim();
+						mobile = p["to"].Trim();
 						command = p["command"];
 						name = p["name"];
 					} else { // add line
 						message += "\n" + line.Replace("|", "");
 					}
 				}
-				doSend(type, username, password, username2, from, message,name,site,reference);
+				doSend(type, username, password, mobile, from, message,name,site,reference);
 				file.Close();
 			} else {
-				doSend(type,username,password,username2,from,message,name,site,reference);
+				doSend(type,username,password,mobile,from,message,name,site,reference);
 			}
 
 			g.WriteLog("",0,3,false);
@@ -142,11 +142,11 @@ namespace sendsms
 				Stream strm = smsbroadcast.OpenRead(url);
 				StreamReader reader = new StreamReader(strm);
 
-				string left = reader.ReadToEnd();
+				string reply = reader.ReadToEnd();
 				strm.Close();
 				reader.Close();
 
-				WriteIni(1,left);
+				WriteIni(1,reply);
 				return;
 			} else if (type == "exetel") {
 				/* get */
@@ -187,24 +187,24 @@ namespace sendsms
 
 				strData = reader.ReadToEnd();
 
-				Hashtable server2 = null;
+				Hashtable reply = null;
 
 				try {
-					server2 = (Hashtable)Library.JSON.JsonDecode(strData);				
+					reply = (Hashtable)Library.JSON.JsonDecode(strData);				
 				} catch {
 					WriteIni(-1,strData);
 				}
 
 				g.WriteLog(strData);
-				if (server2==null)
+				if (reply==null)
 					WriteIni(1002,"Server Error");
 
-				if ((double)server2["failure"]!=0) {
+				if ((double)reply["failure"]!=0) {
 					WriteIni(1003,"Could not connect to Google");
 					res.Close();
 					return;
 				}
-				id = (string) server2["id"];
+				id = (string) reply["id"];
 				res.Close();
 			} else if (type == "smsserver-old") {
 				if (password=="***")
@@ -223,23 +223,23 @@ namespace sendsms
 
 				strData = reader.ReadToEnd();
 
-				Hashtable server2 = null;
+				Hashtable reply = null;
 				g.WriteLog(strData);
 
 				try {
-					server2 = (Hashtable)Library.JSON.JsonDecode(strData);				
+					reply = (Hashtable)Library.JSON.JsonDecode(strData);				
 				} catch {
 				}
 
-				if (server2==null)
+				if (reply==null)
 					WriteIni(1002,"Server Error");
 
-				if (server2["status"].ToString()!="0") {
-					WriteIni(1003,server2["message"].ToString());
+				if (reply["status"].ToString()!="0") {
+					WriteIni(1003,reply["message"].ToString());
 					res.Close();
 					return;
 				}
-				id = server2["id"].ToString();
+				id = reply["id"].ToString();
 				res.Close();
 			} else if (type == "smsserver") {
 				if (password=="***")
@@ -258,23 +258,23 @@ namespace sendsms
 
 				strData = reader.ReadToEnd();
 
-				System.Collections.Hashtable server2 = null;
+				Hashtable reply = null;
 				g.WriteLog(strData);
 
 				try {
-					server2 = (Hashtable)Library.JSON.JsonDecode(strData);				
+					reply = (Hashtable)Library.JSON.JsonDecode(strData);				
 				} catch {
 				}
 
-				if (server2==null)
+				if (reply==null)
 					WriteIni(1002,"Server Error");
 
-				if (server2["status"].ToString()!="0") {
-					WriteIni(1003,server2["message"].ToString());
+				if (reply["status"].ToString()!="0") {
+					WriteIni(1003,reply["message"].ToString());
 					res.Close();
 					return;
 				}
-				id = server2["id"].ToString();
+				id = reply["id"].ToString();
 				res.Close();
 			}
 
