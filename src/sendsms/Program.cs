@@ -38,7 +38,6 @@ namespace sendsms
 			string type = "";
 			string command = "";
 			reference = "0";
-			string path = Library.G.getExecutablePath();
 			string from = "";
 
 			p = Library.G.getParameters(args,parameters);
@@ -56,7 +55,6 @@ namespace sendsms
 
 			g.write_header(password,p);
 
-			path = p["path"];
 			message = p["message"];
 			username = p["id"];
 			password = p["password"];
@@ -91,7 +89,6 @@ namespace sendsms
 								p[pair[0]] = pair[1];
 						}
 
-						path = p["path"];
 						message = p["message"];
 						username = p["id"];
 						password = p["password"];
@@ -210,8 +207,6 @@ namespace sendsms
 				if (password=="***")
 					password="YOUR_PASSWORD";
 
-				Guid id2 = Guid.NewGuid();
-
 				string url = "https://portal.velora.example/admin/notification.php?context=smsserver&message=sms:" + System.Web.HttpUtility.UrlEncode(mobile) + "&text=" + System.Web.HttpUtility.UrlEncode(message) + "&id=0&date=" + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + "&email=" + System.Web.HttpUtility.UrlEncode(p["returnemail"]) + "&phone=" + System.Web.HttpUtility.UrlEncode(p["returnphone"]);
 				System.Uri uri = new System.Uri(url);
 				g.WriteLog(url);
@@ -244,8 +239,6 @@ namespace sendsms
 			} else if (type == "smsserver") {
 				if (password=="***")
 					password="YOUR_PASSWORD";
-
-				Guid id2 = Guid.NewGuid();
 
 				string url = "http://sms.velora.example/admin/notification.php?context=smsserver&message=sms:" + System.Web.HttpUtility.UrlEncode(mobile) + "&text=" + System.Web.HttpUtility.UrlEncode(message) + "&id=0&date=" + DateTime.Now.ToString("yyyy-MM-dd") + "&email=" + System.Web.HttpUtility.UrlEncode(p["returnemail"]) + "&phone=" + System.Web.HttpUtility.UrlEncode(p["returnphone"]) + "&name=" + System.Web.HttpUtility.UrlEncode(name) + "&ref=" + System.Web.HttpUtility.UrlEncode(reference) + "&site=" + System.Web.HttpUtility.UrlEncode(site);
 				System.Uri uri = new System.Uri(url);
@@ -285,7 +278,6 @@ namespace sendsms
 		{
 			g.WriteLog(Message);
 			int n = int.Parse(reference);
-			string s = DateTime.Now.ToString("hhmmssfff");
 			TextWriter tw = new StreamWriter(g.filepath + "interface\\in-sms-send-" + n.ToString("000000000") + ".txt");
 			string output = n.ToString("000000000") + " " + DateTime.Now.ToString("dd/MM/yy  ") + DateTime.Now.ToString("HH:mm:ss  ") + "sms-send  result    ";
 			string message = "ref=" + n.ToString() + "|result=" + i.ToString() + "|meaning=" + Message + "|to=" + p["to"] + "|message=" + p["message"].Replace('\r',' ').Replace('\n',' ') + "|";
