@@ -3,8 +3,6 @@ using System.Collections.Specialized;
 using System.Net;
 using System.Web;
 using System.IO;
-using System.Security.Principal;
-using System.Text;
 namespace Library
 {
     public class satinPost
@@ -27,9 +25,7 @@ namespace Library
         {
  			using WebClient client = new WebClient();
             try {
-       			  byte[] response =
                 client.UploadFile(file_URL+"?site="+Uri.EscapeDataString(folder), Filename);
-        		string responseHeader = Encoding.Default.GetString(response);
                  return 0;
               }
             
@@ -65,16 +61,16 @@ namespace Library
             wr.WriteLine("/*****/");
             wr.Write("INSERT INTO  `" + nvc["record_type"] + "`(");
             String comma = "";
-            foreach (String key2 in nvc.AllKeys)
+            foreach (String key in nvc.AllKeys)
             {
-                if (key2 != "record_type" && key2 != "action") { wr.Write(comma + "`" + key2 + "`"); comma = ","; }
+                if (key != "record_type" && key != "action") { wr.Write(comma + "`" + key + "`"); comma = ","; }
             }
             wr.WriteLine(") ");
             wr.Write("VALUES (\"");
             comma = "";
-            foreach (String key3 in nvc.AllKeys)
+            foreach (String key in nvc.AllKeys)
             {
-                if (key3 != "record_type" && key3 != "action") { wr.Write(comma + "'\".$_POST[\"" + key3 + "\"].\"'"); comma = ","; }
+                if (key != "record_type" && key != "action") { wr.Write(comma + "'\".$_POST[\"" + key + "\"].\"'"); comma = ","; }
             }
             wr.WriteLine("\");");
 
@@ -82,55 +78,55 @@ namespace Library
 
             wr.WriteLine("\"CREATE TABLE IF NOT EXISTS " + nvc["record_type"] + "(_id integer primary key autoincrement,\"");
             wr.WriteLine("+ \"id integer NULL, \"");
-            foreach (String key4 in nvc.AllKeys)
+            foreach (String key in nvc.AllKeys)
             {
-                if (key4 != "record_type" && key4 != "action") wr.WriteLine("   + \"" + key4 + " text NULL, \"");
+                if (key != "record_type" && key != "action") wr.WriteLine("   + \"" + key + " text NULL, \"");
             }
             wr.WriteLine("+ \"changed text NULL) \";");
 
             wr.WriteLine("/*****/");
 
-            foreach (String key5 in nvc.AllKeys)
+            foreach (String key in nvc.AllKeys)
             {
-                if (key5 != "record_type" && key5 != "action") wr.WriteLine("   public String " + key5 + ";");
+                if (key != "record_type" && key != "action") wr.WriteLine("   public String " + key + ";");
             }
             wr.WriteLine("/*****/");
-            foreach (String key6 in nvc.AllKeys)
+            foreach (String key in nvc.AllKeys)
             {
-                if (key6 != "record_type" && key6 != "action") wr.WriteLine("   String " + key6 + ",");
-            }
-
-            wr.WriteLine("/*****/");
-            foreach (String key7 in nvc.AllKeys)
-            {
-                if (key7 != "record_type" && key7 != "action") wr.WriteLine("   this." + key7 + " = " + key7 + ";");
-
+                if (key != "record_type" && key != "action") wr.WriteLine("   String " + key + ",");
             }
 
             wr.WriteLine("/*****/");
-            foreach (String key8 in nvc.AllKeys)
+            foreach (String key in nvc.AllKeys)
             {
-                if (key8 != "record_type" && key8 != "action") wr.WriteLine("   this." + key8 + " = " + key8 + ";");
+                if (key != "record_type" && key != "action") wr.WriteLine("   this." + key + " = " + key + ";");
 
             }
 
             wr.WriteLine("/*****/");
-            foreach (String key9 in nvc.AllKeys)
+            foreach (String key in nvc.AllKeys)
             {
-                if (key9 != "record_type" && key9 != "action") wr.WriteLine("c.getString(c.getColumnIndex(\"" + key9 + "\")),");
+                if (key != "record_type" && key != "action") wr.WriteLine("   this." + key + " = " + key + ";");
+
+            }
+
+            wr.WriteLine("/*****/");
+            foreach (String key in nvc.AllKeys)
+            {
+                if (key != "record_type" && key != "action") wr.WriteLine("c.getString(c.getColumnIndex(\"" + key + "\")),");
 
             }
             wr.WriteLine("/*****/");
-            foreach (String key10 in nvc.AllKeys)
+            foreach (String key in nvc.AllKeys)
             {
                 wr.WriteLine("<TableRow>");
                 wr.WriteLine("<TextView");
                 wr.WriteLine("    android:padding=\"3dip\"");
-                wr.WriteLine("   android:text=\"" + key10.Replace("_", " ") + "\"");
+                wr.WriteLine("   android:text=\"" + key.Replace("_", " ") + "\"");
                 wr.WriteLine("    android:textColor=\"@drawable/green\"");
                 wr.WriteLine("    android:textStyle=\"bold\" />");
                 wr.WriteLine("<TextView");
-                wr.WriteLine("    android:id=\"@+id/" + nvc["record_type"] + "_" + key10 + "\"");
+                wr.WriteLine("    android:id=\"@+id/" + nvc["record_type"] + "_" + key + "\"");
                 wr.WriteLine("    android:gravity=\"right\"");
                 wr.WriteLine("    android:padding=\"3dip\"");
                 wr.WriteLine("    android:text=\" \"");
@@ -138,9 +134,9 @@ namespace Library
                 wr.WriteLine("</TableRow>");
             }
             wr.WriteLine("/*****/");
-            foreach (String key11 in nvc.AllKeys)
+            foreach (String key in nvc.AllKeys)
             {
-                wr.WriteLine("((TextView)rootView.findViewById(R.id." + nvc["record_type"] + "_" + key11 + ")).setText(mItem." + key11 + ");");
+                wr.WriteLine("((TextView)rootView.findViewById(R.id." + nvc["record_type"] + "_" + key + ")).setText(mItem." + key + ");");
             }
             wr.Close();
             return (0);
